@@ -1,3 +1,4 @@
+using CybeLor.ULogViewer.Mcp.Ipc.Messages;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
