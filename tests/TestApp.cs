@@ -1,20 +1,16 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
+using CybeLor.Example;
 
 [assembly: AvaloniaTestApplication(typeof(CybeLor.Tests.TestApp))]
 
 namespace CybeLor.Tests;
 
 /// <summary>
-/// Application which runs headless tests.
+/// Starts the example's application headless for the tests.
 /// </summary>
-public class TestApp : Application
+public static class TestApp
 {
-	// Initialize.
-	public override void Initialize() => this.Styles.Add(new FluentTheme());
-
-
 	// Build application for testing.
-	public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+	public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<ExampleApplication>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
