@@ -55,9 +55,9 @@ namespace CompiledAvaloniaXaml
                     // Bindings are set inside BeginInit/EndInit so the Border initialises once
                     // with all of them in place.
                     border.BeginInit();
-                    border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-                    border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-                    border.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+                    border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty).ProvideValue());
+                    border.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty).ProvideValue());
+                    border.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty).ProvideValue());
                     // The corner radius comes from a theme resource rather than from the host, so
                     // every thumb shares it and follows resource changes at runtime.
                     border.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("SliderThumbCornerRadius"));
