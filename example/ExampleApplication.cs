@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using CybeLor.AppSuite;
 using System;
 
@@ -45,10 +46,22 @@ public class ExampleApplication : ProprietaryAppSuiteApplication
 	{
 		switch (job)
 		{
+			case "usage":
+				UsageJob.Run(mainWindow, args);
+				break;
+			case "activate":
+				ActivateJob.Run(mainWindow);
+				break;
+			case "scripts":
+				ScriptsJob.Run(this);
+				break;
+			case "rangeslider":
+				RangeSliderJob.Run(mainWindow);
+				break;
 			default:
+				// Shutting down is posted, since the main window is still being shown.
 				Console.Error.WriteLine($"Unknown job '{job}'.");
-				Environment.ExitCode = 1;
-				mainWindow.Close();
+				Dispatcher.UIThread.Post(() => (this.ApplicationLifetime as IControlledApplicationLifetime)?.Shutdown(1));
 				break;
 		}
 	}

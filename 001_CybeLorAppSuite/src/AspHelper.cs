@@ -13,7 +13,7 @@ namespace CybeLor.AppSuite;
 /// <summary>
 /// Predefined APIs from third party.
 /// </summary>
-static class AspHelper
+static partial class AspHelper
 {
 	[Obfuscation(Exclude = false)]
 	static nint beginScriptContextFunction;

@@ -24,6 +24,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Application = Avalonia.Application;
 
 namespace CybeLor.AppSuite.Controls;
 
@@ -113,6 +114,12 @@ public class ScriptLogViewer : TemplatedControl
 	}
 
 
+	/// <summary>
+	/// Command to clear logs.
+	/// </summary>
+	public ICommand ClearLogsCommand => this.clearLogsCommand;
+
+
 	// Clear logs.
 	void ClearLogs()
 	{
@@ -141,6 +148,12 @@ public class ScriptLogViewer : TemplatedControl
 	}
 	
 	
+	/// <summary>
+	/// Command to copy selected logs.
+	/// </summary>
+	public ICommand CopySelectedLogsCommand => this.copySelectedLogsCommand;
+
+
 	// Copy selected logs as text.
 	void CopySelectedLogs()
 	{
@@ -350,6 +363,12 @@ public class ScriptLogItem
 		this.Log = log;
 		this.level = level;
 	}
+
+
+	/// <summary>
+	/// Get level.
+	/// </summary>
+	public LogLevel Level => this.level;
 
 
 	/// <summary>

@@ -196,7 +196,7 @@ abstract class BaseScript : BaseDisposable, IScript
 					}
 					// Line and column -1 carry no position, so
 					// WriteCompilationFailureToContextLogger reports the message only.
-					this.CompilationResults = new[] { new CompilationResult(CompilationResultType.Error, $"Failed to compile script: [{ex.GetType().Name}] {ex.Message}", -1, -1) }.AsReadOnly();
+					this.CompilationResults = new ICompilationResult[] { new CompilationResult(CompilationResultType.Error, $"Failed to compile script: [{ex.GetType().Name}] {ex.Message}", -1, -1) }.AsReadOnly();
 				}
 				finally
 				{

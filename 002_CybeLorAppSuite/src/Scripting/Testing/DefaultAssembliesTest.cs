@@ -29,7 +29,7 @@ class DefaultAssembliesTest : BaseScriptTest
 		// that name. An unsupported language throws here instead of getting an empty script.
 		var source = language switch
 		{
-			ScriptLanguage.CSharp or ScriptLanguage.CSharpInteractive => """
+			ScriptLanguage.CSharpApplication or ScriptLanguage.CSharpScript => """
 				// CybeLor.AppBase.Core
 				System.Diagnostics.Debug.WriteLine(CybeLor.Platform.IsWindows);
 
@@ -73,7 +73,7 @@ class DefaultAssembliesTest : BaseScriptTest
 				// System.Threading.Thread
 				sysDiagnostics.Debug.writeLine(sysThreading.Thread.currentThread.name);
 				""",
-			ScriptLanguage.IronPython=> """
+			ScriptLanguage.Python=> """
 				from CybeLor import Platform
 				from CybeLor.AppSuite import ThemeMode
 				from Microsoft.Extensions.Logging import LoggerFactory

@@ -27,7 +27,7 @@ class ExtensionMethodsTest : BaseScriptTest
 		// instance method after its using. JavaScript covers only logDebug.
 		var source = language switch
 		{
-			ScriptLanguage.CSharp or ScriptLanguage.CSharpInteractive => """
+			ScriptLanguage.CSharpApplication or ScriptLanguage.CSharpScript => """
 				using CybeLor.Threading;
 
 				App.MainThreadSynchronizationContext.Post(() => { });
@@ -36,7 +36,7 @@ class ExtensionMethodsTest : BaseScriptTest
 			ScriptLanguage.JavaScript => """
 				context.logger.logDebug("Test log");
 				""",
-			ScriptLanguage.IronPython => """
+			ScriptLanguage.Python => """
 				def main_thread_callback():
 				    pass
 

@@ -25,7 +25,7 @@ class ImportNamespacesTest : BaseScriptTest
 		// System.IO is imported by the script itself. Python imports both namespaces explicitly.
 		var source = language switch
 		{
-			ScriptLanguage.CSharp or ScriptLanguage.CSharpInteractive => """
+			ScriptLanguage.CSharpApplication or ScriptLanguage.CSharpScript => """
 				using System.IO;
 
 				var path = Path.Combine("Path1", "Path2");
@@ -37,7 +37,7 @@ class ImportNamespacesTest : BaseScriptTest
 				var path = systemIO.Path.combine("Path1", "Path2");
 				sysDiagnostics.Debug.writeLine("Test");
 				""",
-			ScriptLanguage.IronPython => """
+			ScriptLanguage.Python => """
 				from System.Diagnostics import Debug
 				from System.IO import Path
 

@@ -30,7 +30,7 @@ class ImportTypesTest : BaseScriptTest
 		// back after the run.
 		var source = language switch
 		{
-			ScriptLanguage.CSharp or ScriptLanguage.CSharpInteractive => """
+			ScriptLanguage.CSharpApplication or ScriptLanguage.CSharpScript => """
 				var obj = new MockClrType();
 				Context.Data["TestMethodResult"] = obj.TestMethod();
 				Context.Data["IsTestMethodCalled"] = obj.IsTestMethodCalled;
@@ -40,7 +40,7 @@ class ImportTypesTest : BaseScriptTest
 				context.data["TestMethodResult"] = obj.testMethod();
 				context.data["IsTestMethodCalled"] = obj.isTestMethodCalled;
 				""",
-			ScriptLanguage.IronPython => """
+			ScriptLanguage.Python => """
 				obj = MockClrType()
 				context.Data["TestMethodResult"] = obj.TestMethod()
 				context.Data["IsTestMethodCalled"] = obj.IsTestMethodCalled

@@ -1,0 +1,54 @@
+using Avalonia;
+using Avalonia.Controls;
+using System;
+using System.Globalization;
+
+namespace CybeLor.Controls;
+
+/// <summary>
+/// <see cref="TextBlock"/> which shows a format string filled with an argument.
+/// </summary>
+public class FormattedTextBlock : TextBlock
+{
+	/// <summary>
+	/// Property of <see cref="Arg1"/>.
+	/// </summary>
+	public static readonly StyledProperty<object?> Arg1Property = AvaloniaProperty.Register<FormattedTextBlock, object?>(nameof(Arg1));
+	/// <summary>
+	/// Property of <see cref="Format"/>.
+	/// </summary>
+	public static readonly StyledProperty<string?> FormatProperty = AvaloniaProperty.Register<FormattedTextBlock, string?>(nameof(Format));
+
+
+	/// <summary>
+	/// Get or set the first argument of format.
+	/// </summary>
+	public object? Arg1
+	{
+		get => this.GetValue(Arg1Property);
+		set => this.SetValue(Arg1Property, value);
+	}
+
+
+	/// <summary>
+	/// Get or set format string.
+	/// </summary>
+	public string? Format
+	{
+		get => this.GetValue(FormatProperty);
+		set => this.SetValue(FormatProperty, value);
+	}
+
+
+	/// <inheritdoc/>
+	protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+	{
+		base.OnPropertyChanged(change);
+		if (change.Property == Arg1Property || change.Property == FormatProperty)
+			this.Text = this.Format is string format ? string.Format(CultureInfo.CurrentCulture, format, this.Arg1) : null;
+	}
+
+
+	/// <inheritdoc/>
+	protected override Type StyleKeyOverride => typeof(TextBlock);
+}
