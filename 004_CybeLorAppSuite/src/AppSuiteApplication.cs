@@ -139,7 +139,7 @@ public abstract class AppSuiteApplication : Application, IAppSuiteApplication
 
 
 	// Name.
-	string IAppSuiteApplication.Name => this.Name ?? this.Assembly.GetName().Name ?? this.GetType().Name;
+	string IAppSuiteApplication.Name => this.Assembly.GetName().Name ?? this.GetType().Name;
 
 
 	/// <inheritdoc/>
