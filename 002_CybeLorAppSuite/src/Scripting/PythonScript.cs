@@ -30,7 +30,7 @@ class PythonScript : BaseScript
 
 	// Default assemblies.
 	static readonly List<Assembly> DefaultAssemblies = new();
-	static readonly ISet<string> DefaultAssemblyNames = new HashSet<string>()
+	internal static readonly ISet<string> DefaultAssemblyNames = new HashSet<string>()
 	{
 		"CybeLor.AppBase.Core",
 		"CybeLor.AppSuite.Core",

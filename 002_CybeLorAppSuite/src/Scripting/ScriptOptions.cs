@@ -39,16 +39,7 @@ public struct ScriptOptions
 // Assemblies and types which C# and JavaScript scripts can use.
 static class ScriptImports
 {
-	// Default assemblies, loaded once per process.
-	static readonly string[] DefaultAssemblyNames =
-	[
-		"CybeLor.AppBase.Core",
-		"CybeLor.AppSuite.Core",
-		"Microsoft.Extensions.Logging",
-		"Microsoft.Extensions.Logging.Abstractions",
-		"System.Diagnostics.Process",
-		"System.Threading.Thread",
-	];
+	// Default assemblies, those of Python scripts, loaded once per process.
 	static List<Assembly>? DefaultAssemblies;
 
 
@@ -56,13 +47,13 @@ static class ScriptImports
 	public static ISet<Assembly> GetAssemblies(ScriptOptions options, ILogger logger)
 	{
 		var assemblies = new HashSet<Assembly>();
-		lock (DefaultAssemblyNames)
+		lock (PythonScript.DefaultAssemblyNames)
 		{
 			// An assembly which fails to load is logged and skipped.
 			if (DefaultAssemblies is null)
 			{
 				DefaultAssemblies = new();
-				foreach (var name in DefaultAssemblyNames)
+				foreach (var name in PythonScript.DefaultAssemblyNames)
 				{
 					try
 					{
