@@ -25,6 +25,7 @@ public abstract class AppSuiteApplication : Application, IAppSuiteApplication
 	bool isPrivacyPolicyAgreed;
 	ILoggerFactory? loggerFactory;
 	SynchronizationContext? synchronizationContext;
+	ThemeVariant? themeVariant; // kept for reading strings from any thread
 
 
 	/// <inheritdoc/>
@@ -66,7 +67,7 @@ public abstract class AppSuiteApplication : Application, IAppSuiteApplication
 
 	/// <inheritdoc/>
 	public string? GetString(string key, string? defaultValue = null) =>
-		this.TryGetResource($"String/{key}", this.ActualThemeVariant, out var value) && value is string str ? str : defaultValue;
+		this.TryGetResource($"String/{key}", this.themeVariant, out var value) && value is string str ? str : defaultValue;
 
 
 	/// <inheritdoc/>
@@ -82,7 +83,12 @@ public abstract class AppSuiteApplication : Application, IAppSuiteApplication
 		{
 			Source = new("/Resources/Default.axaml", UriKind.Relative),
 		});
-		this.ActualThemeVariantChanged += (_, _) => this.OnPropertyChanged(nameof(EffectiveThemeMode));
+		this.themeVariant = this.ActualThemeVariant;
+		this.ActualThemeVariantChanged += (_, _) =>
+		{
+			this.themeVariant = this.ActualThemeVariant;
+			this.OnPropertyChanged(nameof(EffectiveThemeMode));
+		};
 
 		// application thread
 		AvaloniaSynchronizationContext.InstallIfNeeded();
