@@ -389,7 +389,8 @@ internal sealed class BridgeSession
     /// <summary>
     /// Reader loop created per lazy-connect. Consumes lines from ULogViewer and either forwards
     /// them to stdout or drops the response to the replayed <c>initialize</c>. Exits when the
-    /// pipe reaches EOF, fails, or its cancellation token fires on transition to parked.
+    /// pipe reaches EOF, fails, sends a line over the cap, or its cancellation token fires on
+    /// transition to parked. Unless cancelled, it then parks the session itself.
     /// </summary>
     private async Task RunPipeReaderAsync(NamedPipeClientStream pipe, CancellationToken ct)
     {
@@ -402,7 +403,7 @@ internal sealed class BridgeSession
                 var line = await ReadLineAsync(pipe, ct).ConfigureAwait(false);
                 if (line is null)
                 {
-                    return;
+                    break;
                 }
                 await HandlePipeLineAsync(line, ct).ConfigureAwait(false);
             }
@@ -413,7 +414,18 @@ internal sealed class BridgeSession
         }
         catch (IOException)
         {
-            // Remote closed mid-read; the next forwarded write will park the session.
+            // Remote closed mid-read.
+        }
+        catch (InvalidDataException)
+        {
+            // Line over the cap; the rest of the stream can't be framed.
+        }
+
+        // ULogViewer went away or broke the framing: park so outstanding requests get the
+        // disconnect error now. Parking waits for this reader, so it runs on its own task.
+        if (!ct.IsCancellationRequested && ReferenceEquals(this.pipe, pipe))
+        {
+            _ = Task.Run(() => TransitionToParkedAsync(drainOutstanding: true));
         }
     }
 

@@ -104,18 +104,29 @@ public class BridgeSessionTests
         Assert.Contains(answer, lines);
         Assert.Contains("""{"jsonrpc":"2.0","method":"notifications/tools/list_changed"}""", lines);
 
-        // Call 3 is pending when the viewer goes away; call 4 finds the pipe dead; call 5 finds no viewer.
+        // Call 3 is pending when the viewer goes away, and is answered with no further request; call 4 finds no viewer.
         await h.SendAsync(Call(3));
         Assert.Equal(3, (await h.HostReceiveAsync()).GetProperty("id").GetInt32());
         await h.Host.DisposeAsync();
+        var disconnected = await h.ReceiveAsync();
+        Assert.Equal("ulogviewer_disconnected", ErrorName(disconnected));
+        Assert.Contains("\"id\":3", disconnected);
         await h.SendAsync(Call(4));
-        var ids = new[] { await h.ReceiveAsync(), await h.ReceiveAsync() };
-        Array.Sort(ids);
-        Assert.All(ids, l => Assert.Equal("ulogviewer_disconnected", ErrorName(l)));
-        Assert.Contains("\"id\":3", ids[0]);
-        Assert.Contains("\"id\":4", ids[1]);
-        await h.SendAsync(Call(5));
         Assert.Equal("ulogviewer_not_running", ErrorName(await h.ReceiveAsync()));
+    }
+
+    // A response line over the 1 MiB cap ends the connection, and the pending call is answered.
+    [Fact]
+    public async Task OversizedResponse_AnswersPendingCallWithDisconnect()
+    {
+        await using var h = new Harness();
+        await h.SendAsync(Call(1));
+        await h.AcceptAsync("""{"protocol":"ulogviewer-mcp","version":1}""");
+        await h.HostReceiveAsync();
+        Assert.Equal(1, (await h.HostReceiveAsync()).GetProperty("id").GetInt32());
+        await h.HostSendAsync("{\"jsonrpc\":\"2.0\",\"id\":1,\"result\":{\"text\":\"" + new string('a', 1024 * 1024) + "\"}}");
+        var lines = new[] { await h.ReceiveAsync(), await h.ReceiveAsync() };
+        Assert.Contains(lines, l => l.Contains("\"error\"") && ErrorName(l) == "ulogviewer_disconnected");
     }
 
     [Theory]
