@@ -201,8 +201,9 @@ abstract class BaseScript : BaseDisposable, IScript
 				finally
 				{
 					// A compilation that failed, threw or was cancelled inside CompileCore is
-					// still marked compiled. It is never retried, and later calls return the
-					// stored isCompilationSucceeded.
+					// still marked compiled and counts as a compilation error. It is never
+					// retried, and later calls return the stored isCompilationSucceeded.
+					this.HasCompilationError = !this.isCompilationSucceeded;
 					this.isCompiled = true;
 				}
 				// A cancel that arrives after CompileCore returned still throws, but the results
@@ -601,7 +602,7 @@ abstract class BaseScript : BaseDisposable, IScript
 			var exMessage = result.StartLine switch
 			{
 				<= 0 => this.Application.GetFormattedString("BaseScript.Exception.CompilationFailedBeforeRunning.WithMessage", resultMsg),
-				_ => result.EndColumn switch
+				_ => result.StartColumn switch
 				{
 					< 0 => this.Application.GetFormattedString("BaseScript.Exception.CompilationFailedBeforeRunning.WithMessageLine", resultMsg, result.StartLine),
 					_ => this.Application.GetFormattedString("BaseScript.Exception.CompilationFailedBeforeRunning.WithMessageLineColumn", resultMsg, result.StartLine, result.StartColumn),

@@ -53,12 +53,17 @@ class PythonScript : BaseScript
 	// Fields.
 	volatile CompiledCode? compiledCode;
 	volatile int preGenerateSourceLineCount;
+	volatile int sourceLineCount;
 	volatile string? sourceToRun;
 
 
 	// Constructor of cloning.
-	PythonScript(PythonScript script) : base(script) =>
+	PythonScript(PythonScript script) : base(script)
+	{
+		this.preGenerateSourceLineCount = script.preGenerateSourceLineCount;
+		this.sourceLineCount = script.sourceLineCount;
 		this.sourceToRun = script.sourceToRun;
+	}
 
 
 	/// <summary>
@@ -107,6 +112,7 @@ class PythonScript : BaseScript
 			// line number minus this count gives the user's 1-based line. Example: user line 3 is
 			// generated line 4, and 4 - 1 = 3.
 			this.preGenerateSourceLineCount = 1;
+			this.sourceLineCount = lineCount;
 			this.sourceToRun = codeBuilder.ToString();
 		}
 
@@ -130,7 +136,7 @@ class PythonScript : BaseScript
 			var scriptSource = engine.CreateScriptSourceFromString(this.sourceToRun);
 			// Only the user's line count is passed in. Errors on the generated lines before and
 			// after it are filtered out by the listener.
-			var listener = new ErrorListenerImpl(lineCount);
+			var listener = new ErrorListenerImpl(this.sourceLineCount);
 			var code = scriptSource.Compile(listener);
 			if (cancellationToken.IsCancellationRequested)
 				throw new TaskCanceledException();

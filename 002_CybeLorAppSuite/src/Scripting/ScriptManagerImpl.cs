@@ -778,11 +778,13 @@ public class ScriptManagerImpl : BaseApplicationObject<IAppSuiteApplication>, IS
 				}
 
 				// cancellation preparation
-				using var cancellationTokenRegistration = cancellationToken.Register(() =>
+				// The pulse runs on another task: the registration is disposed under the lock, and
+				// disposing waits for a running callback, which must not wait for that lock.
+				using var cancellationTokenRegistration = cancellationToken.Register(() => Task.Run(() =>
 				{
 					lock (this.scriptLogSyncLock)
 						Monitor.PulseAll(this.scriptLogSyncLock);
-				});
+				}));
 
 				// cancelled already
 				if (cancellationToken.IsCancellationRequested)
@@ -811,11 +813,11 @@ public class ScriptManagerImpl : BaseApplicationObject<IAppSuiteApplication>, IS
 			}
 
 			// cancellation preparation
-			using var cancellationTokenRegistration2 = cancellationToken.Register(() =>
+			using var cancellationTokenRegistration2 = cancellationToken.Register(() => Task.Run(() =>
 			{
 				lock (this.scriptLogSyncLock)
 					Monitor.PulseAll(this.scriptLogSyncLock);
-			});
+			}));
 
 			// cancelled already
 			if (cancellationToken.IsCancellationRequested)
