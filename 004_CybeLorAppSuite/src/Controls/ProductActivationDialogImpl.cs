@@ -362,8 +362,8 @@ namespace CybeLor.AppSuite.Controls
 						this.SynchronizationContext.Post(() => this.ActivateProduct());
 					break;
 				case ProductActivationFailure.InvalidAuthCode:
-					this.emailAddressTextBox.Focus();
-					this.emailAddressTextBox.SelectAll();
+					this.authCodeTextBox.Focus();
+					this.authCodeTextBox.SelectAll();
 					break;
 				// Returns early, so the removal below does not run for this failure.
 				case ProductActivationFailure.AlreadyActivated:
