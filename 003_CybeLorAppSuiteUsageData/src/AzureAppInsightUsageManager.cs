@@ -282,7 +282,12 @@ public abstract class AzureAppInsightUsageManager : BaseApplicationObject<IAppSu
 		if (!NetworkManager.Default.IsNetworkConnected)
 		{
 			if (isShutdownStarted)
+			{
+				// The detached resources are released here, since nothing else holds them.
 				this.Logger.LogWarning("Network is not connected, skip flushing when shutting down application");
+				telemetryChannel?.Dispose();
+				telemetryConfig?.Dispose();
+			}
 			else
 			{
 				this.Logger.LogWarning("Network is not connected, flush later");
@@ -410,13 +415,19 @@ public abstract class AzureAppInsightUsageManager : BaseApplicationObject<IAppSu
 				{
 					var oldValue = this.isEnabled;
 					this.isEnabled = this.Application.IsPrivacyPolicyAgreed && this.Settings.GetValueOrDefault(SettingKeys.IsUsageDataCollectionAllowed);
-					// Only the change from disabled to enabled is acted on here.
+					// As when the setting changes, revoking the agreement drops collected data.
 					if (!oldValue && this.isEnabled)
 					{
 						this.Logger.LogDebug("Start collecting usage data");
 						this.PropertyChanged?.Invoke(this, new(nameof(IsEnabled)));
 						if (NetworkManager.Default.IsNetworkConnected)
 							this.telemetryChannel?.RetryPersistedDataAsync();
+					}
+					else if (oldValue && !this.isEnabled)
+					{
+						this.Logger.LogWarning("Stop collecting usage data");
+						_ = this.DropCollectedDataAsync();
+						this.PropertyChanged?.Invoke(this, new(nameof(IsEnabled)));
 					}
 				}
 				break;
