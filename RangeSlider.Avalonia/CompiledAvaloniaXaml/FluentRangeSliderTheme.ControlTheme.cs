@@ -103,7 +103,7 @@ namespace CompiledAvaloniaXaml
                                     // bars) has to exist in this tree as well as in the horizontal
                                     // one, or that style silently has no effect for vertical
                                     // sliders.
-                                    Content = global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<global::Avalonia.Controls.Control>(ThemeFactory.Build, provider)
+                                    Content = global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<global::Avalonia.Controls.Control>(VerticalTrackTemplate.Build, provider)
                                 }
                             }
                         }

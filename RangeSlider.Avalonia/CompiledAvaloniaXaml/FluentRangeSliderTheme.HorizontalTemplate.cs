@@ -85,7 +85,7 @@ namespace CompiledAvaloniaXaml
                         // Registering the name lets this element be found by name within the
                         // template's scope.
                         context.AvaloniaNameScope.Register(name, button);
-                        DynamicSetters_9.DynamicSetter_1(button, BindingPriority.Template, ProvideTheme("FluentRangeSliderHorizontalRepeatButton"));
+                        DynamicSetters.SetTheme(button, BindingPriority.Template, ProvideTheme("FluentRangeSliderHorizontalRepeatButton"));
                         BindTemplate(button, TemplatedControl.BackgroundProperty, backgroundSource);
                         // Keeps keyboard focus off the track buttons.
                         button.SetValue(InputElement.FocusableProperty, false, BindingPriority.Template);
@@ -112,10 +112,10 @@ namespace CompiledAvaloniaXaml
                         thumb.SetValue(TemplatedControl.PaddingProperty, new Thickness(0), BindingPriority.Template);
                         BindResource(thumb, TemplatedControl.BackgroundProperty, "SliderThumbBackground");
                         thumb.SetValue(TemplatedControl.BorderThicknessProperty, new Thickness(0), BindingPriority.Template);
-                        DynamicSetters_9.DynamicSetter_1(thumb, BindingPriority.Template, ProvideTheme("FluentRangeSliderThumbTheme"));
+                        DynamicSetters.SetTheme(thumb, BindingPriority.Template, ProvideTheme("FluentRangeSliderThumbTheme"));
                         // Template-binds the thumb to the selected value property passed in, so
                         // each thumb follows its own end of the range.
-                        DynamicSetters_9.DynamicSetter_2(thumb, BindingPriority.Template, new TemplateBinding(selectedValueProperty).ProvideValue());
+                        DynamicSetters.SetDataContext(thumb, BindingPriority.Template, new TemplateBinding(selectedValueProperty).ProvideValue());
                         thumb.Classes.Add(styleClass);
 
                         var flyout = new Flyout();

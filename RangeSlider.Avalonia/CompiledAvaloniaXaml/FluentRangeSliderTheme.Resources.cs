@@ -59,6 +59,6 @@ public partial class FluentRangeSliderTheme
     {
         internal static object BuildHorizontalTemplate(IServiceProvider serviceProvider) => HorizontalTrackTemplate.Build(serviceProvider);
 
-        internal static object BuildVerticalTemplate(IServiceProvider serviceProvider) => ThemeFactory.Build(serviceProvider);
+        internal static object BuildVerticalTemplate(IServiceProvider serviceProvider) => VerticalTrackTemplate.Build(serviceProvider);
     }
 }

@@ -17,7 +17,7 @@ public partial class FluentRangeSliderTheme
 {
     private partial class ThemeScope
     {
-        private partial class ThemeFactory
+        private partial class VerticalTrackTemplate
         {
             /// <summary>
             /// Builds the vertical template of the range slider.
@@ -141,7 +141,7 @@ public partial class FluentRangeSliderTheme
                 // Both repeat buttons share one static style resource. Being static, the resource
                 // is resolved once when the template is built and does not follow later theme
                 // changes.
-                DynamicSetters_11.DynamicSetter_1(backgroundButton, BindingPriority.Template,
+                DynamicSetters.SetTheme(backgroundButton, BindingPriority.Template,
                     StaticResource(serviceProvider!, "FluentRangeSliderVerticalRepeatButton"));
                 BindToTemplate(backgroundButton, TemplatedControl.BackgroundProperty, TemplatedControl.BackgroundProperty);
                 // Repeat buttons are not focusable, so keyboard focus lands on the thumbs and not
@@ -156,7 +156,7 @@ public partial class FluentRangeSliderTheme
                 // background button above takes Background. This way the selected span between the
                 // thumbs is painted in the foreground colour.
                 BindToTemplate(foregroundButton, TemplatedControl.BackgroundProperty, TemplatedControl.ForegroundProperty);
-                DynamicSetters_11.DynamicSetter_1(foregroundButton, BindingPriority.Template,
+                DynamicSetters.SetTheme(foregroundButton, BindingPriority.Template,
                     StaticResource(serviceProvider!, "FluentRangeSliderVerticalRepeatButton"));
                 foregroundButton.SetValue(InputElement.FocusableProperty, false, BindingPriority.Template);
 
@@ -188,11 +188,11 @@ public partial class FluentRangeSliderTheme
                 thumb.SetValue(TemplatedControl.PaddingProperty, new Thickness(0), BindingPriority.Template);
                 thumb.Bind(TemplatedControl.BackgroundProperty, DynamicResource(serviceProvider, "SliderThumbBackground"));
                 thumb.SetValue(TemplatedControl.BorderThicknessProperty, new Thickness(0), BindingPriority.Template);
-                DynamicSetters_11.DynamicSetter_1(thumb, BindingPriority.Template,
+                DynamicSetters.SetTheme(thumb, BindingPriority.Template,
                     StaticResource(serviceProvider, "FluentRangeSliderThumbTheme"));
                 // Binds the thumb's setter target to the slider value it represents, lower or
                 // upper. The call relies on the same value property that the flyout path names.
-                DynamicSetters_11.DynamicSetter_2(thumb, BindingPriority.Template, new TemplateBinding(valueProperty));
+                DynamicSetters.SetDataContext(thumb, BindingPriority.Template, new TemplateBinding(valueProperty));
                 thumb.Classes.Add(styleClass);
 
                 var flyout = new Flyout();

@@ -103,14 +103,14 @@ internal sealed class RootServiceHolder
 /// <summary>
 /// Setters of properties whose value may be a binding or a plain value, known only when the builder runs.
 /// </summary>
-internal static class DynamicSetters_9
+internal static class DynamicSetters
 {
     // StyledElement.Theme.
-    public static void DynamicSetter_1(StyledElement target, BindingPriority priority, object? value) =>
+    public static void SetTheme(StyledElement target, BindingPriority priority, object? value) =>
         Set(target, StyledElement.ThemeProperty, priority, value);
 
     // StyledElement.DataContext (the thumb's, bound to the value it stands for).
-    public static void DynamicSetter_2(StyledElement target, BindingPriority priority, object? value) =>
+    public static void SetDataContext(StyledElement target, BindingPriority priority, object? value) =>
         Set(target, StyledElement.DataContextProperty, priority, value);
 
     internal static void Set<TValue>(StyledElement target, StyledProperty<TValue> property, BindingPriority priority, object? value)
@@ -121,16 +121,4 @@ internal static class DynamicSetters_9
         else if (value != AvaloniaProperty.UnsetValue)
             target.SetValue(property, (TValue)value!, priority);
     }
-}
-
-/// <summary>
-/// The same setters for the second builder file.
-/// </summary>
-internal static class DynamicSetters_11
-{
-    public static void DynamicSetter_1(StyledElement target, BindingPriority priority, object? value) =>
-        DynamicSetters_9.DynamicSetter_1(target, priority, value);
-
-    public static void DynamicSetter_2(StyledElement target, BindingPriority priority, object? value) =>
-        DynamicSetters_9.DynamicSetter_2(target, priority, value);
 }

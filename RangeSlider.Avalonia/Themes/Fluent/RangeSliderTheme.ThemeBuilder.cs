@@ -7,6 +7,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
+using CompiledAvaloniaXaml;
 using RangeSliderControl = RangeSlider.Avalonia.Controls.RangeSlider;
 
 namespace RangeSlider.Avalonia.Themes.Fluent
@@ -36,12 +37,12 @@ namespace RangeSlider.Avalonia.Themes.Fluent
                 // of horizontal or vertical should be active, because each one swaps in a whole
                 // template.
                 horizontal.Selector = Selectors.Class(Selectors.Nesting(null), ":horizontal");
-                horizontal.Add(TemplateSetter(HorizontalTickTemplateBuilder.Build, serviceProvider));
+                horizontal.Add(TemplateSetter(FluentRangeSliderTheme.BuildHorizontalTemplate, serviceProvider));
                 theme.Add(horizontal);
 
                 var vertical = new Style();
                 vertical.Selector = Selectors.Class(Selectors.Nesting(null), ":vertical");
-                vertical.Add(TemplateSetter(VerticalTickTemplateBuilder.Build, serviceProvider));
+                vertical.Add(TemplateSetter(FluentRangeSliderTheme.BuildVerticalTemplate, serviceProvider));
                 theme.Add(vertical);
 
                 // Left and Top both map to TopLeft, and Bottom and Right both map to BottomRight.

@@ -1,4 +1,3 @@
-using System;
 using CompiledAvaloniaXaml;
 
 namespace RangeSlider.Avalonia.Themes.Fluent;
@@ -9,18 +8,4 @@ namespace RangeSlider.Avalonia.Themes.Fluent;
 public partial class RangeSliderTheme
 {
     public RangeSliderTheme() => Resources.MergedDictionaries.Add(FluentRangeSliderTheme.Build());
-
-    private partial class ThemeBuilder
-    {
-        // The template builders under the names which this copy of the theme builder uses.
-        private static class HorizontalTickTemplateBuilder
-        {
-            public static object Build(IServiceProvider serviceProvider) => FluentRangeSliderTheme.BuildHorizontalTemplate(serviceProvider);
-        }
-
-        private static class VerticalTickTemplateBuilder
-        {
-            public static object Build(IServiceProvider serviceProvider) => FluentRangeSliderTheme.BuildVerticalTemplate(serviceProvider);
-        }
-    }
 }
