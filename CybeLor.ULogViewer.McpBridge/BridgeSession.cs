@@ -584,15 +584,15 @@ internal sealed class BridgeSession
         }
 
         // ---- 4. Commit ------------------------------------------------------
-        var reposCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var readerCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The reader gets a token linked to the session token, so shutting down RunAsync also
         // stops it, while TransitionToParkedAsync can cancel it alone through pipeCts.
-        var reposReader = Task.Run(() => RunPipeReaderAsync(newPipe, reposCts.Token), reposCts.Token);
+        var readerTask = Task.Run(() => RunPipeReaderAsync(newPipe, readerCts.Token), readerCts.Token);
 
         // The fields are published only after every step succeeded. On any failure above,
         // this.pipe stays null and the next request retries the connect.
-        this.pipeCts = reposCts;
-        this.pipeReaderTask = reposReader;
+        this.pipeCts = readerCts;
+        this.pipeReaderTask = readerTask;
         this.pipe = newPipe;
         return null;
     }

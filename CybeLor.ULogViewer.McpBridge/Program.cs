@@ -97,9 +97,9 @@ internal static class Program
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TMPDIR")))
             return;
 
-        var udir = TryGetDarwinUserTempDir();
-        if (!string.IsNullOrEmpty(udir))
-            Environment.SetEnvironmentVariable("TMPDIR", udir);
+        var userTempDir = TryGetDarwinUserTempDir();
+        if (!string.IsNullOrEmpty(userTempDir))
+            Environment.SetEnvironmentVariable("TMPDIR", userTempDir);
     }
 
     private static void PrintHelp(TextWriter writer)
