@@ -20,8 +20,8 @@ class ScriptCompilationResultBrushConverter : FuncValueConverter<object?, IBrush
 		var type = CompilationResultType.Information;
 		// Accepts either a bare CompilationResultType or a result carrying one. Null or any other
 		// value gives no brush.
-		if (value is CompilationResultType)
-			type = (CompilationResultType)value;
+		if (value is CompilationResultType resultType)
+			type = resultType;
 		else if (value is ICompilationResult compilationResult)
 			type = compilationResult.Type;
 		else

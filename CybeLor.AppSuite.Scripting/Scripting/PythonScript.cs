@@ -270,7 +270,6 @@ class PythonScript : BaseScript
 			{
 				// compile
 				var scriptSource = engine.CreateScriptSourceFromString(this.sourceToRun);
-				var scope = default(ScriptScope);
 				try
 				{
 					compiledCode = scriptSource.Compile();
@@ -282,7 +281,7 @@ class PythonScript : BaseScript
 				}
 
 				// prepare scope
-				scope = compiledCode.DefaultScope;
+				var scope = compiledCode.DefaultScope;
 				// "import clr" must run before clr.AddReference, and references must be added
 				// before types from those assemblies are imported below.
 				if (this.assemblyNames.IsNotEmpty())
@@ -366,10 +365,10 @@ class PythonScript : BaseScript
 				// where the exception was raised.
 				while (true)
 				{
-					var tracebackDepth = traceback.tb_next;
-					if (tracebackDepth == null)
+					var nextTraceback = traceback.tb_next;
+					if (nextTraceback == null)
 						throw new ScriptException(unhandledException.ToString(), traceback.tb_lineno - this.preGenerateSourceLineCount, -1);
-					traceback = tracebackDepth;
+					traceback = nextTraceback;
 				}
 			}
 

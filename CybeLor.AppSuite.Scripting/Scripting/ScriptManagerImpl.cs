@@ -324,7 +324,7 @@ public class ScriptManagerImpl : BaseApplicationObject<IAppSuiteApplication>, IS
 			var runningScriptCount = this.runningScriptCount;
 			// The ratio of busy threads to the concurrency limit gives the load. For example, 2
 			// busy out of 8 gives 0.25.
-			var scriptRunningLoading = (double)BaseScript.RunningTaskFactory.BusyThreadCount / (double)BaseScript.RunningTaskFactory.MaximumConcurrencyLevel;
+			var scriptRunningLoading = (double)BaseScript.RunningTaskFactory.BusyThreadCount / BaseScript.RunningTaskFactory.MaximumConcurrencyLevel;
 			if (this.RunningScriptCount != runningScriptCount)
 			{
 				this.RunningScriptCount = runningScriptCount;
@@ -877,7 +877,7 @@ public class ScriptManagerImpl : BaseApplicationObject<IAppSuiteApplication>, IS
 	{
 		this.themeStylesToken?.Dispose();
 		// Any theme mode other than Light uses the dark styles.
-		this.themeStylesToken = (this.Application as IApplication)?.AddCustomStyle(new StyleInclude(new Uri("avares://CybeLor.AppSuite.Scripting/"))
+		this.themeStylesToken = this.Application.AddCustomStyle(new StyleInclude(new Uri("avares://CybeLor.AppSuite.Scripting/"))
 		{
 			Source = new(this.Application.EffectiveThemeMode switch
 			{
