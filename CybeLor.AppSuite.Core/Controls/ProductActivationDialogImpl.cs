@@ -117,9 +117,9 @@ namespace CybeLor.AppSuite.Controls
 				productManager.AddProduct(productId, authCode, emailAddress);
 			}
 
-			// focus on close button and trigger VALIDATION of email address
+			// focus on activate button and trigger VALIDATION of email address
 			if (this.emailAddressTextBox.IsFocused || this.authCodeTextBox.IsFocused)
-				this.FindControl<Control>("closeButton")?.Focus();
+				this.FindControl<Control>("activateButton")?.Focus();
 
 			// reset state
 			this.SetValue(IsActivatingProperty, true);

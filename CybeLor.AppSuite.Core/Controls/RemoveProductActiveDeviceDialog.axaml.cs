@@ -22,7 +22,7 @@ class RemoveProductActiveDeviceDialog : InputDialog<IAppSuiteApplication>
 {
 	// Fields.
 	readonly ListBox deviceListBox;
-	readonly global::CybeLor.Collections.ObservableList<IActiveDeviceInfo> deviceList = new();
+	readonly ObservableList<IActiveDeviceInfo> deviceList = new();
 
 
 	// Static fields.

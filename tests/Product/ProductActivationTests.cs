@@ -50,7 +50,7 @@ public class ProductActivationTests
 		if (isRegisteredBefore)
 			ProductManager.Default.AddProduct(productId, "c1x2", "user@example.com");
 		var (dialog, closing) = OpenDialog(productId);
-		var activateButton = dialog.Get<Button>("closeButton");
+		var activateButton = dialog.Get<Button>("activateButton");
 		if (!isRegisteredBefore)
 		{
 			// Enter moves from the e-mail box to the code box
@@ -88,7 +88,7 @@ public class ProductActivationTests
 		var (dialog, _) = OpenDialog("Fields");
 		var emailTextBox = dialog.Get<TextBox>("emailAddressTextBox");
 		var authCodeTextBox = dialog.Get<TextBox>("authCodeTextBox");
-		var activateButton = dialog.Get<Button>("closeButton");
+		var activateButton = dialog.Get<Button>("activateButton");
 		foreach (var (email, code, expected) in new[] { ("", "", false), ("user@example.com", "", false), ("user@", "c1x2", false), ("user@example.com", "c1x2", true), ("", "c1x2", false) })
 		{
 			emailTextBox.Text = email;
