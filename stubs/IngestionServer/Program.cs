@@ -1,4 +1,4 @@
-// Stand-in for the Application Insights ingestion service that the usage data manager (003) sends to.
+// Stand-in for the Application Insights ingestion service that the usage data manager sends to.
 // Listens on 127.0.0.1:<port from the first argument>, accepts POST /v2/track (gzip, one JSON item per
 // line), prints each item it received and answers with the counts it computed. Point the SDK at it with
 // the connection string "InstrumentationKey=<any>;IngestionEndpoint=http://127.0.0.1:<port>".

@@ -1,4 +1,4 @@
-// Stand-in for the log viewer host program that the MCP bridge (006) connects to. No log viewing:
+// Stand-in for the log viewer host program that the MCP bridge connects to. No log viewing:
 // it listens on the pipe named after its own executable path, does the wire handshake and serves
 // two tools over the sessions (tabs) named on its command line.
 using CybeLor.ULogViewer.McpBridge;
