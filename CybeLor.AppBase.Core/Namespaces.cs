@@ -1,4 +1,4 @@
-// Namespaces of the base framework which the parts import but whose own types are not part of this build.
+// Namespaces of the base framework which the code imports but whose own types are not part of this build.
 
 namespace CybeLor.Input
 {

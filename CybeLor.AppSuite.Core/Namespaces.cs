@@ -1,4 +1,4 @@
-// Namespaces which the parts import but whose own types are not part of this build.
+// Namespaces which the code imports but whose own types are not part of this build.
 
 namespace CybeLor.AppSuite.Drawing
 {
